@@ -267,7 +267,7 @@ namespace LightTranslate
         sealed class Hotkeys : NativeWindow
         {
             Action action;
-            public Hotkeys(Action a) { action = a; CreateHandle(new CreateParams()); }
+            public Hotkeys(Action a) { action = a; CreateHandle(new CreateParams { Caption = "" }); }
             protected override void WndProc(ref Message m)
             {
                 if (m.Msg == 0x0312) action();

@@ -82,7 +82,7 @@ namespace LightTranslate {
   /// translate to at most 12 characters.
   /// </summary>
   static void IntegrationTest(){
-   var cfg=new Config();
+   var cfg=Config.Load();
    var cases=new[]{
     new Selection{Text=Example,Context=Example},
     new Selection{Text="Tangential",Context=Example},
@@ -95,7 +95,7 @@ namespace LightTranslate {
     if(pairs.Count==0)throw new Exception("No valid alignments: "+s.Text);
     string refined="";
     if(s.Text==Example){
-     refined=Engine.Match(cfg,s.Text,a.translation,"切向",CancellationToken.None,"").GetAwaiter().GetResult();
+     refined=Engine.Match(cfg,s.Text,a.translation,"切向",CancellationToken.None,s.Context).GetAwaiter().GetResult();
      if(!string.Equals(refined,"Tangential",StringComparison.OrdinalIgnoreCase))throw new Exception("Tangential refinement failed: "+refined);
     } else if(a.translation.Length>12)throw new Exception("Word translation too long");
     rows.Add(new{seconds=sw.Elapsed.TotalSeconds,source=s.Text,context=s.Context,result=a,validAlignments=pairs.Count,refinedTangential=refined});
@@ -113,7 +113,10 @@ namespace LightTranslate {
    var cache=(object[])js.DeserializeObject(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"真实翻译测试.json")));
    var item=(Dictionary<string,object>)cache[0];
    Answer a=js.Deserialize<Answer>(js.Serialize(item["result"]));
-   string source=(string)item["source"];
+   string source=(string)item["source"],context=(string)item["context"];
+   var cfg=Config.Load();
+   // This process holds no receipt for the stored answer: bind its job as the receipt for it.
+   CloudTransport.Cache.Put(CloudTransport.ReceiptKey(cfg,source,context,a.translation),a.job,CloudTransport.Cache.Epoch);
    var rows=new List<object>();
    var spans=new List<Span>();
    string[] words={"Tangential","tangential","component","continuous"};
@@ -121,7 +124,7 @@ namespace LightTranslate {
     // Ordinal, case-sensitive search: "Tangential" finds the sentence start, while "tangential"
     // finds the later lowercase occurrence, so the two spans must differ.
     int start=source.IndexOf(w,StringComparison.Ordinal);
-    Span s=Engine.MatchEnglish(new Config(),source,a.translation,start,w.Length,CancellationToken.None,"").GetAwaiter().GetResult();
+    Span s=Engine.MatchEnglish(cfg,source,a.translation,start,w.Length,CancellationToken.None,context).GetAwaiter().GetResult();
     if(s==null)throw new Exception("No match: "+w);
     string zh=a.translation.Substring(s.T,s.TL);
     // A Chinese span longer than 8 characters counts as an overly broad match.
