@@ -26,6 +26,13 @@ namespace System.Windows.Automation
         static AutomationElement Of(IntPtr window) { return window == IntPtr.Zero ? null : new AutomationElement(window); }
         public static AutomationElement FromPoint(Point pt) { return Of(Native.WindowFromPoint(new Native.POINT { X = (int)pt.X, Y = (int)pt.Y })); }
         public static AutomationElement FocusedElement { get { return Of(Native.GetForegroundWindow()); } }
+        public static bool operator ==(AutomationElement left, AutomationElement right)
+        {
+            return ReferenceEquals(left, right) || !ReferenceEquals(left, null) && !ReferenceEquals(right, null) && left.window == right.window;
+        }
+        public static bool operator !=(AutomationElement left, AutomationElement right) { return !(left == right); }
+        public override bool Equals(object obj) { return this == obj as AutomationElement; }
+        public override int GetHashCode() { return window.GetHashCode(); }
         public AutomationElementInformation Current { get { return new AutomationElementInformation(Native.Pid(window)); } }
         public bool TryGetCurrentPattern(AutomationPattern pattern, out object patternObject)
         {
