@@ -380,9 +380,13 @@ namespace LightTranslate
             {
                 UpdateChecker.Release release = await UpdateChecker.Check("online", CancellationToken.None);
                 if (release != null)
-                    tray.ShowBalloonTip(10000, "轻译联网版有新版本 " + release.Display,
+                {
+                    // ShowBalloonTip does not set BalloonTipTitle, which the click handler reads.
+                    tray.BalloonTipTitle = "轻译联网版有新版本 " + release.Display;
+                    tray.ShowBalloonTip(10000, tray.BalloonTipTitle,
                         (release.Notes.Length > 0 ? release.Notes + "\n" : "") + "点击此提示打开官网下载页。",
                         ToolTipIcon.Info);
+                }
                 else if (manual)
                     tray.ShowBalloonTip(3000, "轻译联网版", "当前已是最新版本 0.7。", ToolTipIcon.Info);
             }
@@ -897,7 +901,8 @@ namespace LightTranslate
             if (request != null) request.Cancel();
             if (wordRequest != null) wordRequest.Cancel();
             UnregisterHotKey(hotkeys.Handle, 1);
-            hotkeys.DestroyHandle();
+            // Mono's X11 driver takes every window it destroys for a control's and throws here.
+            try { hotkeys.DestroyHandle(); } catch (InvalidCastException) { }
             tray.Visible = false; tray.Dispose(); bubble.Dispose(); popup.Dispose();
             base.ExitThreadCore();
         }

@@ -38,14 +38,16 @@ namespace LightTranslate
    var split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, SplitterWidth = Ui.S(6) };
    split.Panel1.Controls.Add(Source); split.Panel2.Controls.Add(Target);
    Controls.Add(split); Controls.Add(bar);
-   Source.SelectionChanged += delegate { if (Picked(Source) && SourceSelected != null) SourceSelected(Source.SelectionStart, Source.SelectionLength); };
-   Target.SelectionChanged += delegate { if (Picked(Target) && TargetSelected != null) TargetSelected(Target.SelectedText, Target.SelectionStart, Target.SelectionLength); };
+   // Handled once the selection has settled: Mono raises the event before the new length is set.
+   Source.SelectionChanged += delegate { Later(delegate { if (Picked(Source) && SourceSelected != null) SourceSelected(Source.SelectionStart, Source.SelectionLength); }); };
+   Target.SelectionChanged += delegate { Later(delegate { if (Picked(Target) && TargetSelected != null) TargetSelected(Target.SelectedText, Target.SelectionStart, Target.SelectionLength); }); };
   }
+  void Later(Action picked) { if (!painting && IsHandleCreated) BeginInvoke(picked); }
   RichTextBox Box() { return new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, HideSelection = false, BorderStyle = BorderStyle.None, BackColor = Color.White, Font = new Font("Microsoft YaHei UI", 11F) }; }
   // A selection by the user clears earlier highlights; the popup's own selections are ignored.
   bool Picked(RichTextBox box)
   {
-   if (painting || box.SelectionLength == 0) return false;
+   if (box.SelectionLength == 0) return false;
    int start = box.SelectionStart, length = box.SelectionLength;
    Clear(); Mark(box, start, length, box.BackColor);
    return true;
