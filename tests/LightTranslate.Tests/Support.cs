@@ -35,7 +35,7 @@ static class Support
         var config = Fresh();
         string page = new HttpClient().GetStringAsync("https://app-site.example/account").Result;
         string code = Regex.Match(page, "[0-9a-f]{64}").Value;
-        string reply = CloudTransport.Http(new Config(), "/api/app/connect", new { code }, CancellationToken.None).Result;
+        string reply = System.Threading.Tasks.Task.Run(() => CloudTransport.Http(new Config(), "/api/app/connect", new { code }, CancellationToken.None)).Result;
         config.SetToken(Regex.Match(reply, "\"token\":\"([0-9a-f]+)\"").Groups[1].Value);
         config.UploadConsent = true;
         config.Save();
