@@ -35,7 +35,7 @@ namespace LightTranslate
     var box = new TextBox { Name = "list", Multiline = true, ScrollBars = ScrollBars.Vertical, Left = 16, Top = 56, Width = 388, Height = 240, Text = string.Join("\r\n", lines) };
     var save = new Button { Name = "save", Text = "保存", Left = 204, Top = 310, Width = 96, Height = 34, DialogResult = DialogResult.OK };
     var cancel = new Button { Text = "取消", Left = 308, Top = 310, Width = 96, Height = 34, DialogResult = DialogResult.Cancel };
-    form.Controls.AddRange(new Control[] { hint, box, save, cancel }); form.AcceptButton = null; form.CancelButton = cancel;
+    form.Controls.AddRange(new Control[] { hint, box, save, cancel }); form.CancelButton = cancel;
     if (form.ShowDialog(owner) != DialogResult.OK) return false;
     var edited = new List<string>();
     foreach (var line in box.Lines) { var name = line.Trim(); if (name.Length > 0 && !Contains(edited, name)) edited.Add(name); }

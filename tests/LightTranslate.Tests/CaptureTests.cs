@@ -16,7 +16,8 @@ public class CaptureTests
     {
         Support.Fresh();
         var xterm = Process.Start("xterm", "-geometry 80x10+20+100 -e bash -c 'echo The tangential component is continuous; sleep 60'");
-        Thread.Sleep(1500);
+        Support.Run("timeout", "10 xdotool search --sync --onlyvisible --class xterm");
+        Thread.Sleep(500);
         var app = new App(false);
         try
         {
