@@ -1,5 +1,3 @@
-using System.Net.Http;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using LightTranslate;
@@ -17,8 +15,7 @@ public class SettingsTests
             settings.Show();
             Button Find(string text) { return Support.Control<Button>(settings, b => b.Text == text); }
             var status = Support.Control<Label>(settings, l => l.Text.StartsWith("连接后"));
-            string page = new HttpClient().GetStringAsync("https://app-site.example/account").Result;
-            Support.Control<TextBox>(settings, t => true).Text = Regex.Match(page, "[0-9a-f]{64}").Value;
+            Support.Control<TextBox>(settings, t => true).Text = Support.ConnectCode();
             Find("连接账号").PerformClick();
             Assert.True(Support.Until(() => status.Text.StartsWith("剩余付费额度：20000 字符")));
             Assert.Equal(config.AccountId, Config.Load().AccountId);

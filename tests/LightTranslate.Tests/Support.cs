@@ -33,13 +33,17 @@ static class Support
     public static Config Account()
     {
         var config = Fresh();
-        string page = new HttpClient().GetStringAsync("https://app-site.example/account").Result;
-        string code = Regex.Match(page, "[0-9a-f]{64}").Value;
+        string code = ConnectCode();
         string reply = System.Threading.Tasks.Task.Run(() => CloudTransport.Http(new Config(), "/api/app/connect", new { code }, CancellationToken.None)).Result;
         config.SetToken(Regex.Match(reply, "\"token\":\"([0-9a-f]+)\"").Groups[1].Value);
         config.UploadConsent = true;
         config.Save();
         return config;
+    }
+    // A new one-time code from the account page of the service stand-in.
+    public static string ConnectCode()
+    {
+        return Regex.Match(new HttpClient().GetStringAsync("https://app-site.example/account").Result, "[0-9a-f]{64}").Value;
     }
     public static bool Until(Func<bool> done, int ms = 10000)
     {
