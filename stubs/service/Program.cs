@@ -1,7 +1,8 @@
 // Stand-in for the cloud service the app talks to, which can't be had here: translate-service.example
 // (connect, account, translate, match) and app-site.example (account page with a connect code,
 // recharge page, latest.json). HTTPS on 127.0.0.1:443 with the certificate stubs/start makes; state
-// in memory. It translates word by word from glossary.txt, longest phrase first.
+// in memory. It translates word by word from glossary.txt, longest phrase first. New accounts are
+// unpaid (no billing here) and translate free on a seven-day trial, at most 100 times a day.
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -39,7 +40,7 @@ app.MapPost("/api/app/connect", async (HttpRequest r) =>
     lock (sync)
     {
         if (!codes.Remove(code)) return Error(400, "连接码无效或已使用，请在官网重新生成。");
-        var account = new Account { Id = "U" + (10001 + accounts.Count), Token = New(32) };
+        var account = new Account { Id = "U" + (10001 + accounts.Count), Token = New(32), Connected = DateTime.Now };
         accounts[account.Token] = account;
         return Results.Json(new { token = account.Token, account = account.Id });
     }
@@ -48,7 +49,7 @@ app.MapGet("/api/app/me", (HttpRequest r) =>
 {
     var a = Caller(r);
     if (a == null) return Error(401, "账号凭据已失效，请在设置中重新连接。");
-    lock (sync) return Results.Json(new { id = a.Id, available = a.Available, trialActive = true, translationUsed = a.TranslationUsed });
+    lock (sync) return Results.Json(new { id = a.Id, available = a.Available, trialActive = a.Trial, translationUsed = a.UsedToday });
 });
 app.MapPost("/api/app/translate", async (HttpRequest r) =>
 {
@@ -63,10 +64,12 @@ app.MapPost("/api/app/translate", async (HttpRequest r) =>
         if (kind == "translate")
         {
             if (source.Trim().Length == 0) return Error(400, "原文为空。");
-            if (a.Available < source.Length) return Error(402, "额度不足，请充值后重试。");
+            bool free = a.Trial && a.UsedToday < 100;
+            if (!free && a.Available < source.Length) return Error(402, "额度不足，请充值后重试。");
             var job = Translate(source, lang == "zh", glossary);
             job.Id = New(16); job.Owner = a; jobs[job.Id] = job;
-            a.TranslationUsed++; a.Available -= source.Length;
+            a.TranslationUsed = a.UsedToday + 1; a.Day = DateTime.Today;
+            if (!free) a.Available -= source.Length;
             return Results.Json(new { translation = job.Translation, job = job.Id, note = "", alignments = job.Pairs.Select(p => new { source = source.Substring(p.S, p.SL), target = job.Translation.Substring(p.T, p.TL) }) });
         }
         if (kind != "match") return Error(400, "未知的请求类型。");
@@ -114,6 +117,11 @@ static Job Translate(string source, bool chinese, List<string[]> glossary)
     return job;
 }
 
-class Account { public string Id, Token; public int Available = 20000, TranslationUsed; }
+class Account
+{
+    public string Id, Token; public int Available, TranslationUsed; public DateTime Connected, Day;
+    public bool Trial => DateTime.Now < Connected.AddDays(7);
+    public int UsedToday => Day == DateTime.Today ? TranslationUsed : 0;
+}
 class Pair { public int S, SL, T, TL; }
 class Job { public string Id, Source, Translation; public Account Owner; public List<Pair> Pairs = new(); }

@@ -17,14 +17,14 @@ public class SettingsTests
             var status = Support.Control<Label>(settings, l => l.Text.StartsWith("连接后"));
             Support.Control<TextBox>(settings, t => true).Text = Support.ConnectCode();
             Find("连接账号").PerformClick();
-            Assert.True(Support.Until(() => status.Text.StartsWith("剩余付费额度：20000 字符")));
+            Assert.True(Support.Until(() => status.Text == "剩余付费额度：0 字符\n七天试用：今日已翻译 0 / 100 次"));
             Assert.Equal(config.AccountId, Config.Load().AccountId);
 
             config.UploadConsent = true;
             var translation = Engine.Translate(config, new Selection { Text = "magnetic field", Context = "" }, CancellationToken.None);
             Assert.True(Support.Until(() => translation.IsCompleted));
             Find("刷新额度").PerformClick();
-            Assert.True(Support.Until(() => status.Text.Contains("19986 字符") && status.Text.Contains("1 / 100")));
+            Assert.True(Support.Until(() => status.Text == "剩余付费额度：0 字符\n七天试用：今日已翻译 1 / 100 次"));
 
             Find("退出本机账号").PerformClick();
             Assert.Equal("", config.Token);
