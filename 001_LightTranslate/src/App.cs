@@ -75,7 +75,7 @@ namespace LightTranslate
         // 其他任何格式（图片、OLE 等）或读取异常都会放弃取词，避免覆盖原剪贴板。
         static readonly System.Collections.Generic.HashSet<string> TextClipboardFormats =
             new System.Collections.Generic.HashSet<string>(
-                new[] { "UnicodeText", "Text", "System.String", "HTML Format", "Rich Text Format", "Locale" },
+                new[] { "UnicodeText", "Text", "OEMText", "System.String", "HTML Format", "Rich Text Format", "Locale" },
                 StringComparer.Ordinal);
         /// <summary>
         /// Copies each clipboard format into a fresh DataObject and returns false on the first

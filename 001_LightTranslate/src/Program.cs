@@ -302,6 +302,8 @@ namespace LightTranslate {
   /// cryptographic error.
   /// </summary>
   public static async Task<string> Http(Config c,string path,object body,CancellationToken token){string t="";try{t=c.Token;}catch{throw new Exception("本机账号凭据无法解密，请重新连接账号。");}
+   // The diagnostic modes return before Main enables TLS 1.2, so every service call adds it here.
+   System.Net.ServicePointManager.SecurityProtocol|=System.Net.SecurityProtocolType.Tls12;
    using(var handler=HandlerFactory()){
    using(var http=new System.Net.Http.HttpClient(handler)){
    // Requests give up after 90 seconds, and response bodies over 1 MiB make HttpClient fail.
