@@ -23,8 +23,13 @@ static class Support
         Directory.CreateDirectory(home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
     }
+    // Mono resumes every await on a form's thread through one control of the first thread that made
+    // a form. xunit may run a later test on another thread, whose awaits would then never resume, so
+    // that control is made again on this thread.
     public static Config Fresh()
     {
+        var post = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
+        if (((Control)post.GetValue(null)).InvokeRequired) { var control = new Control(); control.CreateControl(); post.SetValue(null, control); }
         if (File.Exists(Config.PathName)) File.Delete(Config.PathName);
         CloudTransport.Cache.Clear();
         return new Config();
