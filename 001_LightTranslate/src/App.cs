@@ -491,7 +491,8 @@ namespace LightTranslate
         void Tick()
         {
             bool pressed = (GetAsyncKeyState((int)Keys.LButton) & 0x8000) != 0;
-            bool shift = (GetAsyncKeyState((int)Keys.ShiftKey) & 0x8000) != 0;          Point cursor = Cursor.Position;
+            bool shift = (GetAsyncKeyState((int)Keys.ShiftKey) & 0x8000) != 0;
+            Point cursor = Cursor.Position;
             // The press position is recorded only on the press edge; Tick compares it with the
             // release position to measure drag distance.
             if (pressed && !mouseDown) pressPoint = cursor;
@@ -647,10 +648,10 @@ namespace LightTranslate
             catch { }
             try { roots.Add(AutomationElement.FocusedElement); }
             catch { }
-            foreach (AutomationElement foundPoint in roots)
+            foreach (AutomationElement root in roots)
             foreach (TreeWalker walker in new[] { TreeWalker.ControlViewWalker, TreeWalker.RawViewWalker })
             {
-                var cursor = foundPoint;
+                var cursor = root;
                 for (int level = 0; level < 16 && cursor != null; level++)
                 {
                     // break ends only this walker's climb; the next walker or root is still tried.
@@ -724,19 +725,17 @@ namespace LightTranslate
             if (wordRequest != null) wordRequest.Cancel();
             wordRequest = new CancellationTokenSource();
             CancellationTokenSource current = wordRequest;
-            // translation is read from popup.Source and original from popup.Target; they are
-            // passed to MatchChinese in that order.
-            string translation = popup.Source.Text, original = popup.Target.Text;
+            string source = popup.Source.Text, translation = popup.Target.Text;
             popup.Status.Text = "正在确认“" + chinese + "”对应的" + (popup.SourceIsChinese ? "中文" : "英文") + "…";
             try
             {
                 await Task.Delay(400, current.Token);
-                if (!popup.Visible || popup.Source.Text != translation ||
-                    popup.Target.Text != original || popup.Target.SelectedText != chinese) return;
+                if (!popup.Visible || popup.Source.Text != source ||
+                    popup.Target.Text != translation || popup.Target.SelectedText != chinese) return;
                 if (popup.TryKnownTarget(chinese)) return;
-                Span exact = await Engine.MatchChinese(config, translation, original,
+                Span exact = await Engine.MatchChinese(config, source, translation,
                     start, length, current.Token, selection == null ? "" : selection.Context);
-                if (current == wordRequest && popup.Visible && popup.Source.Text == translation && popup.Target.Text == original)
+                if (current == wordRequest && popup.Visible && popup.Source.Text == source && popup.Target.Text == translation)
                 {
                     if (exact != null) popup.Exact(exact);
                     else popup.Status.Text = "暂时无法确定对应词语，请多选一两个字重试。";
@@ -758,21 +757,21 @@ namespace LightTranslate
             if (wordRequest != null) wordRequest.Cancel();
             wordRequest = new CancellationTokenSource();
             CancellationTokenSource current = wordRequest;
-            string translation = popup.Source.Text;
-            string original = popup.Target.Text;
-            string word = translation.Substring(start, length);
+            string source = popup.Source.Text;
+            string translation = popup.Target.Text;
+            string word = source.Substring(start, length);
             popup.Status.Text = "正在定位“" + word + "”对应的" + (popup.SourceIsChinese ? "英文" : "中文") + "…";
             try
             {
                 await Task.Delay(400, current.Token);
-                if (!popup.Visible || popup.Source.Text != translation || popup.Target.Text != original ||
+                if (!popup.Visible || popup.Source.Text != source || popup.Target.Text != translation ||
                     popup.Source.SelectionStart != start || popup.Source.SelectionLength != length) return;
                 if (popup.TryKnownSource(start, length)) return;
-                Span exact = await Engine.MatchEnglish(config, translation, original, start, length, current.Token,
+                Span exact = await Engine.MatchEnglish(config, source, translation, start, length, current.Token,
                     selection == null ? "" : selection.Context);
                 // 连续部分选择会异步调用 Cancel；旧请求返回时绝不能再写新选词的状态。
-                if (current == wordRequest && !current.IsCancellationRequested && popup.Visible && popup.Source.Text == translation &&
-                    popup.Target.Text == original && popup.Source.SelectionStart == start && popup.Source.SelectionLength == length)
+                if (current == wordRequest && !current.IsCancellationRequested && popup.Visible && popup.Source.Text == source &&
+                    popup.Target.Text == translation && popup.Source.SelectionStart == start && popup.Source.SelectionLength == length)
                 {
                     if (exact != null) popup.Exact(exact);
                     else popup.Status.Text = "没有确定的独立对应，可选中完整短语重试。";
