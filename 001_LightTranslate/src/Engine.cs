@@ -91,8 +91,8 @@ namespace LightTranslate {
         // Gives every pair a distinct occurrence on both sides; pairs that
         // cannot be placed without overlapping a kept pair are dropped.
         public static void ResolveOccurrences(string source, Answer answer) {
-            var ss = new bool[source.Length];
-            var ts = new bool[answer.translation.Length];
+            var sourceUsed = new bool[source.Length];
+            var targetUsed = new bool[answer.translation.Length];
             var kept = new List<Pair>();
             // alignments must be non-null here; Translate replaces null with an empty list first.
             foreach (var p in answer.alignments) {
@@ -101,8 +101,8 @@ namespace LightTranslate {
                 // Example: source "the cat and the dog" with two "the" pairs; the first takes
                 // occurrence 0 at 0, and the second skips that used hit and takes occurrence 1 at
                 // 12.
-                int sn = FreeOccurrence(source, p.source, ss);
-                int tn = FreeOccurrence(answer.translation, p.target, ts);
+                int sn = FreeOccurrence(source, p.source, sourceUsed);
+                int tn = FreeOccurrence(answer.translation, p.target, targetUsed);
                 if (sn < 0 || tn < 0) continue;
                 p.sourceOccurrence = sn;
                 p.targetOccurrence = tn;
@@ -110,8 +110,8 @@ namespace LightTranslate {
                 // looked up again before marking characters.
                 int s = Occurrence(source, p.source, sn);
                 int t = Occurrence(answer.translation, p.target, tn);
-                for (int i = s; i < s + p.source.Length; i++) ss[i] = true;
-                for (int i = t; i < t + p.target.Length; i++) ts[i] = true;
+                for (int i = s; i < s + p.source.Length; i++) sourceUsed[i] = true;
+                for (int i = t; i < t + p.target.Length; i++) targetUsed[i] = true;
                 kept.Add(p);
             }
             // Pairs keep their order, and earlier pairs win any overlap.
