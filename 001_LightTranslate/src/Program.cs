@@ -280,7 +280,7 @@ namespace LightTranslate {
    // share one key and one pending id.
    var key=StudyCache.Key(c.ProtectedAccountToken,"qingyi-v1",new JavaScriptSerializer().Serialize(payload));
    // The epoch is read before waiting on the semaphore and is passed to Put with the response.
-   int generation=Cache.Epoch;
+   int epoch=Cache.Epoch;
    await serial.WaitAsync(token);
    try{
     string cached;if(Cache.TryGet(key,out cached)){Interlocked.Increment(ref CacheHits);return cached;}
@@ -293,7 +293,7 @@ namespace LightTranslate {
      pending.Remove(key);
      // If cancelled after the reply arrived, the pending id is already gone and nothing is cached.
      token.ThrowIfCancellationRequested();
-     Cache.Put(key,response,generation);return response;
+     Cache.Put(key,response,epoch);return response;
     }catch(ServiceError e){if(e.Status!=409)pending.Remove(key);throw;}
    }finally{serial.Release();}
   }
@@ -312,7 +312,7 @@ namespace LightTranslate {
    // a GET.
    if(path!="/api/app/connect" && !string.IsNullOrEmpty(t))http.DefaultRequestHeaders.Authorization=new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer",t);
    var method = body==null?System.Net.Http.HttpMethod.Get:System.Net.Http.HttpMethod.Post;
-   using(var req=new System.Net.Http.HttpRequestMessage(method,"https://translate-service.example"+path)){
+   using(var req=new System.Net.Http.HttpRequestMessage(method,Config.Website+path)){
    if(body!=null)req.Content=new System.Net.Http.StringContent(new JavaScriptSerializer().Serialize(body),Encoding.UTF8,"application/json");
    using(var response=await http.SendAsync(req,System.Net.Http.HttpCompletionOption.ResponseContentRead,token)){
    string data=await response.Content.ReadAsStringAsync();
