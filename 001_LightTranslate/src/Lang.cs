@@ -13,13 +13,13 @@ namespace LightTranslate
   public static bool IsChinese(string text)
   {
    if(String.IsNullOrEmpty(text)) return false;
-   var cjk=0; var latin=0; bool space=false;
+   var cjk=0; var latin=0; bool inLatin=false;
    foreach(var c in text)
    {
     var isLatin=(c>='A'&&c<='Z')||(c>='a'&&c<='z');
     // Latin letters count once per run, so "Hello 世界" gives 1 against 2 and counts as Chinese.
-    if(IsCjk(c)) cjk++; else if(isLatin&&!space) latin++;
-    space=isLatin;
+    if(IsCjk(c)) cjk++; else if(isLatin&&!inLatin) latin++;
+    inLatin=isLatin;
    }
    return cjk>0 && cjk>=latin;
   }
